@@ -439,6 +439,8 @@ namespace AeriaIgniteClone
             };
 
             this.trayIcon.TrayMouseDoubleClick += (s, e) => ShowWindow();
+            ((MenuItem)trayIcon.ContextMenu.Items[0]).Click += Tray_Open;
+            ((MenuItem)trayIcon.ContextMenu.Items[1]).Click += Tray_Exit;
         }
 
         private void ShowWindow()

@@ -1,9 +1,0 @@
-namespace Patcher2
-{
-    /// <summary>
-    /// Interaction logic for App.xaml
-    /// </summary>
-    public partial class App : System.Windows.Application
-    {
-    }
-}
