@@ -31,6 +31,8 @@ namespace AeriaIgniteClone
         private List<GameConfig> _gameList = new List<GameConfig>();
         private Stopwatch downloadStopwatch = new Stopwatch();
         private static Mutex _mutex;
+        // Adresse des Update-Servers (mit abschließendem Schrägstrich), per TELDADEX_SERVER änderbar
+        private static readonly string ServerUrl = Environment.GetEnvironmentVariable("TELDADEX_SERVER") ?? "https://updates.example/";
 
         public MainWindow()
         {
@@ -57,7 +59,7 @@ namespace AeriaIgniteClone
 
         private void LoadLauncherConfig()
         {
-            string url = "https://updates.example/Games.xml";
+            string url = ServerUrl + "Games.xml";
             try
             {
                 using (WebClient client = new WebClient())
@@ -185,7 +187,7 @@ namespace AeriaIgniteClone
                 else
                 {
                     // Falls relativer Pfad: relativ zur Server-Adresse
-                    string url = "https://updates.example/" + (game.BannerPath ?? "").Replace("\\", "/");
+                    string url = ServerUrl + (game.BannerPath ?? "").Replace("\\", "/");
                     bitmap.UriSource = new Uri(url, UriKind.Absolute);
                 }
                 
@@ -228,7 +230,7 @@ namespace AeriaIgniteClone
     try
     {
         WebClient client = new WebClient();
-        string vUrl = "https://updates.example/" + _currentGameKey + "/version.txt";
+        string vUrl = ServerUrl + _currentGameKey + "/version.txt";
 
         client.DownloadStringCompleted += (s, e) => {
             if (e.Error == null && !string.IsNullOrWhiteSpace(e.Result))
@@ -284,7 +286,7 @@ namespace AeriaIgniteClone
             ProgressBarGrid.Visibility = Visibility.Visible;
             Status = LauncherStatus.downloading;
             string zipPath = Path.Combine(rootPath, _currentGameKey + ".zip");
-            string dUrl = "https://updates.example/" + _currentGameKey + "/Build.zip";
+            string dUrl = ServerUrl + _currentGameKey + "/Build.zip";
             WebClient client = new WebClient();
             client.DownloadProgressChanged += (s, e) => {
                 DownloadProgressBar.Value = e.ProgressPercentage;
