@@ -218,15 +218,7 @@ namespace AeriaIgniteClone
     string gamePath = Path.Combine(rootPath, _currentGameKey);
     string versionFile = Path.Combine(rootPath, _currentGameKey + "_version.txt");
 
-    // 1. PRIORITÄT: Gibt es den Ordner überhaupt?
-    if (!Directory.Exists(gamePath))
-    {
-        Status = LauncherStatus.updateAvailable;
-        BtnPlay.Content = "INSTALL";
-        return; // Sofort abbrechen
-    }
-
-    // 2. Online-Version holen
+    // Online-Version holen, auch für die Erstinstallation (sie schreibt diese Version)
     try
     {
         WebClient client = new WebClient();
@@ -242,11 +234,11 @@ namespace AeriaIgniteClone
             {
                 targetOnlineVersion = e.Result.Trim();
                 
-                // SICHERSTE PRÜFUNG: Wenn VersionFile fehlt, ist es ein Download (unabhängig vom Ordner)
-                if (!File.Exists(versionFile))
+                // Fehlt der Ordner oder die VersionFile, ist es ein Download
+                if (!Directory.Exists(gamePath) || !File.Exists(versionFile))
                 {
-                    BtnPlay.Content = "INSTALL";
                     Status = LauncherStatus.updateAvailable;
+                    BtnPlay.Content = "INSTALL";
                 }
                 else
                 {
