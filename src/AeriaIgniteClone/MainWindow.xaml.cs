@@ -145,7 +145,7 @@ namespace AeriaIgniteClone
 
         // --- Fenster UI ---
         private void TopBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { if (e.ChangedButton == MouseButton.Left) this.DragMove(); }
-        private void BtnMinimize_Click(object sender, RoutedEventArgs e) { WindowState = WindowState.Minimized; }
+        private void BtnMinimize_Click(object sender, RoutedEventArgs e) { if (Settings.Option("MinimizeToTray")) { Hide(); ShowInTaskbar = false; } else WindowState = WindowState.Minimized; }
         private void BtnClose_Click(object sender, RoutedEventArgs e) { Application.Current.Shutdown(); }
 
         private async void BtnLogin_Click(object sender, RoutedEventArgs e) 
@@ -247,6 +247,7 @@ namespace AeriaIgniteClone
                     {
                         BtnPlay.Content = "UPDATE";
                         Status = LauncherStatus.updateAvailable;
+                        if (Settings.Option("AutoUpdate")) StartPatching();
                     }
                     else
                     {
