@@ -225,6 +225,7 @@ namespace AeriaIgniteClone
         string vUrl = ServerUrl + _currentGameKey + "/version.txt";
 
         client.DownloadStringCompleted += (s, e) => {
+            client.Dispose();
             if (e.Error == null && !string.IsNullOrWhiteSpace(e.Result))
             {
                 targetOnlineVersion = e.Result.Trim();
@@ -278,8 +279,10 @@ namespace AeriaIgniteClone
         {
             ProgressBarGrid.Visibility = Visibility.Visible;
             Status = LauncherStatus.downloading;
-            string zipPath = Path.Combine(rootPath, _currentGameKey + ".zip");
-            string dUrl = ServerUrl + _currentGameKey + "/Build.zip";
+            // Spiel und Version dieses Downloads festhalten, eine andere Spielwahl ändert sie nicht
+            string gameKey = _currentGameKey, version = targetOnlineVersion;
+            string zipPath = Path.Combine(rootPath, gameKey + ".zip");
+            string dUrl = ServerUrl + gameKey + "/Build.zip";
             WebClient client = new WebClient();
             client.DownloadProgressChanged += (s, e) => {
                 DownloadProgressBar.Value = e.ProgressPercentage;
@@ -287,18 +290,19 @@ namespace AeriaIgniteClone
                 StatusText.Text = $"Downloading: {e.ProgressPercentage}% ({(speed / 1024 / 1024).ToString("0.0")} MB/s)";
             };
             client.DownloadFileCompleted += (s, e) => {
+                client.Dispose();
                 downloadStopwatch.Stop();
-                if (e.Error == null) ExtractAndCleanup(zipPath);
+                if (e.Error == null) ExtractAndCleanup(zipPath, gameKey, version);
                 else Status = LauncherStatus.failed;
             };
             downloadStopwatch.Restart();
             client.DownloadFileAsync(new Uri(dUrl), zipPath);
         }
 
-        private void ExtractAndCleanup(string zipPath)
+        private void ExtractAndCleanup(string zipPath, string gameKey, string version)
 {
     Status = LauncherStatus.extracting;
-    string gameFolder = Path.Combine(rootPath, _currentGameKey);
+    string gameFolder = Path.Combine(rootPath, gameKey);
     
     // 1. Wichtig: Ordner erstellen, falls er gar nicht existiert!
     if (!Directory.Exists(gameFolder))
@@ -340,8 +344,8 @@ namespace AeriaIgniteClone
 
             // 2. Hier schreiben wir die Datei GARANTIERT
             // Pfad: Launcher-Ordner/Key_version.txt
-            string localVersionPath = Path.Combine(rootPath, _currentGameKey + "_version.txt");
-            File.WriteAllText(localVersionPath, targetOnlineVersion);
+            string localVersionPath = Path.Combine(rootPath, gameKey + "_version.txt");
+            File.WriteAllText(localVersionPath, version);
 
             this.Dispatcher.Invoke(() => {
                 ProgressBarGrid.Visibility = Visibility.Hidden;
