@@ -226,11 +226,6 @@ namespace AeriaIgniteClone
 
         client.DownloadStringCompleted += (s, e) => {
             client.Dispose();
-            if (e.Error == null && !string.IsNullOrWhiteSpace(e.Result))
-            {
-                targetOnlineVersion = e.Result.Trim();
-            }
-
             if (e.Error == null)
             {
                 targetOnlineVersion = e.Result.Trim();
@@ -246,7 +241,6 @@ namespace AeriaIgniteClone
                     string localV = File.ReadAllText(versionFile);
                     if (localV != targetOnlineVersion)
                     {
-                        BtnPlay.Content = "UPDATE";
                         Status = LauncherStatus.updateAvailable;
                         if (Settings.Option("AutoUpdate")) StartPatching();
                     }
