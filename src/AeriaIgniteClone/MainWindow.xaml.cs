@@ -198,14 +198,10 @@ namespace AeriaIgniteClone
                 try { BannerImage.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(game.Color)); }
                 catch { BannerImage.Fill = Brushes.Black; }
             }
-            string event1 = game.Events ?? "No Event";
-            string event2 =  game.Announcements ?? "No Announcements";
-            string founder = game.PatchNotes ?? "Founder Packs Soon";
-            
             this.Dispatcher.Invoke(() => {
-                Event1Text.Text = event1;
-                Event2Text.Text = event2;
-                FounderText.Text = founder;
+                Event1Text.Text = game.Events ?? "No Event";
+                Event2Text.Text = game.Announcements ?? "No Announcements";
+                FounderText.Text = game.PatchNotes ?? "Founder Packs Soon";
             });
 
             if (game.IsMaintenance) this.Status = LauncherStatus.maintenance;
