@@ -456,7 +456,7 @@ namespace AeriaIgniteClone
 
 
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
              var selectedGame = _gameList.FirstOrDefault(g => g.Key == _currentGameKey);
 
