@@ -52,7 +52,7 @@ namespace AeriaIgniteClone
             
             LoadLauncherConfig();
 
-            // WICHTIG: Kein Spiel beim Start auswählen
+            // Kein Spiel beim Start auswählen
             this.Status = LauncherStatus.noGameSelected;
             if (ProgressBarGrid != null) ProgressBarGrid.Visibility = Visibility.Hidden; 
         }
@@ -294,7 +294,7 @@ namespace AeriaIgniteClone
     Status = LauncherStatus.extracting;
     string gameFolder = Path.Combine(rootPath, gameKey);
     
-    // 1. Wichtig: Ordner erstellen, falls er gar nicht existiert!
+    // Ordner erstellen, falls er nicht existiert
     if (!Directory.Exists(gameFolder))
     {
         Directory.CreateDirectory(gameFolder);
@@ -332,8 +332,7 @@ namespace AeriaIgniteClone
 
             File.Delete(zipPath);
 
-            // 2. Hier schreiben wir die Datei GARANTIERT
-            // Pfad: Launcher-Ordner/Key_version.txt
+            // Versionsdatei schreiben: Launcher-Ordner/Key_version.txt
             string localVersionPath = Path.Combine(rootPath, gameKey + "_version.txt");
             File.WriteAllText(localVersionPath, version);
 

@@ -29,7 +29,7 @@ namespace AeriaIgniteClone
         {
             if (_game == null) return;
             
-            // Direkte Zuweisung, da jetzt strikt Strings aus der XML kommen
+            // Direkte Zuweisung, die Texte kommen als Strings aus der XML
             TxtPatch.Text = _game.PatchNotes ?? "-";
             TxtEvents.Text = _game.Events ?? "-";
             TxtAnnouncements.Text = _game.Announcements ?? "-";
